@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 
@@ -378,7 +380,7 @@ namespace Agilent.MimeVia.ObtCommonControl
                         // A array where,
                         // Index 0 = GetValue , 1 = QueryRouteid, 2 = ThatBus, 3 = this Trigger
                         // Values for Index 2 and 3 needs to used by the ChassisControl in question
-                        if (args_arr.Length > 4)
+                        if (args_arr.Length > 3)
                         {
                             // Both parse results are used even if parsing fails. TryParse then
                             // sets the value to 0, so a bus that cannot be parsed becomes 0, fails
@@ -1038,5 +1040,40 @@ namespace Agilent.MimeVia.ObtCommonControl
             throw new NotImplementedException();
         }
         #endregion
+    }
+
+    /// <summary>
+    /// The Windows service: hosts ObtCommonControl on the WCF endpoint of App.config and starts
+    /// its chassis monitoring.
+    /// </summary>
+    public class ObtCommonControlService : ServiceBase
+    {
+        private ObtCommonControl m_obtCommonControl;
+        private ServiceHost m_serviceHost;
+
+        public ObtCommonControlService()
+        {
+            ServiceName = "Obt Common Control Service";
+        }
+
+        public static void Main()
+        {
+            ServiceBase.Run(new ObtCommonControlService());
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            m_obtCommonControl = new ObtCommonControl();
+            m_serviceHost = new ServiceHost(m_obtCommonControl);
+            m_serviceHost.Open();
+            m_obtCommonControl.Start();
+        }
+
+        protected override void OnStop()
+        {
+            m_obtCommonControl.Stop();
+            m_serviceHost.Close();
+            m_obtCommonControl.Dispose();
+        }
     }
 }
