@@ -97,10 +97,13 @@ public static class visa32
     public static int viParseRsrc(int sesn, string rsrcName, ref short intfType, ref short intfNum)
     {
         Match match = Regex.Match(rsrcName, @"^([A-Z]+)(\d*)::", RegexOptions.IgnoreCase);
-        if (!match.Success || !mInterfaceTypes.TryGetValue(match.Groups[1].Value.ToUpperInvariant(), out intfType))
+        short type;
+        // A name that doesn't parse leaves the caller's values as they were.
+        if (!match.Success || !mInterfaceTypes.TryGetValue(match.Groups[1].Value.ToUpperInvariant(), out type))
         {
             return VI_ERROR_INV_RSRC_NAME;
         }
+        intfType = type;
         intfNum = match.Groups[2].Value.Length > 0 ? short.Parse(match.Groups[2].Value) : (short)0;
         return VI_SUCCESS;
     }
