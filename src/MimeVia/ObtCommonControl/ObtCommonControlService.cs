@@ -475,7 +475,7 @@ namespace Agilent.MimeVia.ObtCommonControl
 
             chassisAvailable = false;
             // Errors from the first attempt collect in this local list. They reach the caller's
-            // errorList only on the M9018 fallback path when the second attempt also fails.
+            // errorList when no attempt succeeds.
             StringBuilder retErrorList = new StringBuilder();
             chassisAvailable = chassis.OpenAndInit(visaAddress, retErrorList, maxTemperature, minRpm);
             if (chassisAvailable == false)
@@ -500,6 +500,7 @@ namespace Agilent.MimeVia.ObtCommonControl
                     // case.
                     return null;
                 }
+                errorList.Append(retErrorList.ToString());
                 return null;
             }
             else
@@ -561,7 +562,7 @@ namespace Agilent.MimeVia.ObtCommonControl
             {
                 try
                 {
-                    using (var sw = new StreamWriter("C:\\testtt.txt"))
+                    using (var sw = new StreamWriter(Path.Combine(Path.GetTempPath(), "testtt.txt")))
                     {
                         sw.WriteLine("Trying to init chassis");
                         m_chassis.Initialize(visaAddress, true, true, null);
