@@ -54,14 +54,14 @@ namespace Agilent.MimeVia.ObtCommonControl
                     m_chassis = new KtMPxiChassis(visaAddress, true, true);
 
                     /// Open backplane trigger with address acquired from chassis 
-                    string backPlaneVisaAddress = GetBackplaneaAddress(m_chassis.System.ChassisNumber);
+                    string backPlaneVisaAddress = GetBackplaneAddress(m_chassis.System.ChassisNumber);
                     string mOptions = "Simulate=false, DriverSetup=ClientLabel=VXT MIMO Control, Model=";
 
                     bool resetDevice = false;
 
                     bool optionSimulate = false;
 
-                    // Only reached with a non-empty address from GetBackplaneaAddress, so the else
+                    // Only reached with a non-empty address from GetBackplaneAddress, so the else
                     // branch returns false with a message and no retry.
                     if (backPlaneVisaAddress != string.Empty && backPlaneVisaAddress != null)
                     {
@@ -153,7 +153,7 @@ namespace Agilent.MimeVia.ObtCommonControl
         /// <summary>
         /// Example: chassis number 2 gives "PXI0::2::BACKPLANE".
         /// </summary>
-        private string GetBackplaneaAddress(int chassisNumber)
+        private string GetBackplaneAddress(int chassisNumber)
         {
             return String.Format("PXI0::{0}::BACKPLANE", chassisNumber);
         }
@@ -459,7 +459,7 @@ namespace Agilent.MimeVia.ObtCommonControl
                                                                             new TrigBusEnum[] { TrigBusEnum.TrigBus2To1, TrigBusEnum.TrigBus2To1, TrigBusEnum.TrigBusIsolateAll, TrigBusEnum.TrigBus2To3 },
                                                                             new TrigBusEnum[] { TrigBusEnum.TrigBus3To2To1, TrigBusEnum.TrigBus3To2To1, TrigBusEnum.TrigBus3To2, TrigBusEnum.TrigBusIsolateAll }
                                                                           };
-                            _receiverlaveTriggerBus = new TrigBusEnum[4][] { new TrigBusEnum[] { TrigBusEnum.TrigBusIsolateAll, TrigBusEnum.TrigBus1To2, TrigBusEnum.TrigBus1To2To3, TrigBusEnum.TrigBus1To2To3 },
+                            _receiverSlaveTriggerBus = new TrigBusEnum[4][] { new TrigBusEnum[] { TrigBusEnum.TrigBusIsolateAll, TrigBusEnum.TrigBus1To2, TrigBusEnum.TrigBus1To2To3, TrigBusEnum.TrigBus1To2To3 },
                                                                              new TrigBusEnum[] { TrigBusEnum.TrigBus2To1, TrigBusEnum.TrigBusIsolateAll, TrigBusEnum.TrigBus2To3, TrigBusEnum.TrigBus2To3 },
                                                                              new TrigBusEnum[] { TrigBusEnum.TrigBus3To2To1, TrigBusEnum.TrigBus3To2, TrigBusEnum.TrigBusIsolateAll, TrigBusEnum.TrigBusIsolateAll },
                                                                              new TrigBusEnum[] { TrigBusEnum.TrigBus3To2To1, TrigBusEnum.TrigBus3To2, TrigBusEnum.TrigBusIsolateAll, TrigBusEnum.TrigBusIsolateAll }
@@ -489,10 +489,10 @@ namespace Agilent.MimeVia.ObtCommonControl
             int ResNum = 0;
             int sourceBus = 0;
             int SourceTrigger = -1;
-            string ClientLable = string.Empty;
-            mTriggerManager.PXI9.GetLineInformation(busLine, triggerLine, out ResNum, out sourceBus, out SourceTrigger, out ClientLable);
+            string clientLabel = string.Empty;
+            mTriggerManager.PXI9.GetLineInformation(busLine, triggerLine, out ResNum, out sourceBus, out SourceTrigger, out clientLabel);
 
-            return string.Format("reservation:{0};SourceBus:{1};SourceTrigger:{2};ClienLable:{3}", ResNum, sourceBus, SourceTrigger, ClientLable);
+            return string.Format("reservation:{0};SourceBus:{1};SourceTrigger:{2};ClienLable:{3}", ResNum, sourceBus, SourceTrigger, clientLabel);
         }
 
         public override string RouteInformation()

@@ -192,12 +192,12 @@ namespace Agilent.MimeVia.ObtCommonControl
             }
         }
 
-        protected TrigBusEnum[][] _receiverlaveTriggerBus;
+        protected TrigBusEnum[][] _receiverSlaveTriggerBus;
         protected TrigBusEnum[][] ReceiverSlaveTriggerBus
         {
             get
             {
-                return _receiverlaveTriggerBus;
+                return _receiverSlaveTriggerBus;
             }
         }
 
@@ -206,7 +206,7 @@ namespace Agilent.MimeVia.ObtCommonControl
         /// range-checked here, so a slave index beyond the table throws IndexOutOfRangeException
         /// instead.
         /// </summary>
-        protected TrigBusEnum MIMOSlaveTriggerBusSetting(int slaveInex, int masterIndex, bool isBBG)
+        protected TrigBusEnum MIMOSlaveTriggerBusSetting(int slaveIndex, int masterIndex, bool isBBG)
         {
             // The check uses greater-than, so an index equal to MaxBackplaneTriggerSegments still
             // passes. It must stay a valid column of every slave row.
@@ -216,9 +216,9 @@ namespace Agilent.MimeVia.ObtCommonControl
                 throw new ArgumentOutOfRangeException(mex);
             }
             if (isBBG)
-                return SourceSlaveTriggerBus[slaveInex][masterIndex];
+                return SourceSlaveTriggerBus[slaveIndex][masterIndex];
             else
-                return ReceiverSlaveTriggerBus[slaveInex][masterIndex];
+                return ReceiverSlaveTriggerBus[slaveIndex][masterIndex];
         }
 
         /// <summary>
@@ -340,7 +340,7 @@ namespace Agilent.MimeVia.ObtCommonControl
                                                                         TrigBusEnum.TrigBusIsolateAll };
             // Rows 2 and 3 refer to the same array instance. A change to one row through the table
             // also shows up in the other.
-            _receiverlaveTriggerBus = new TrigBusEnum[4][]{
+            _receiverSlaveTriggerBus = new TrigBusEnum[4][]{
                                                                   slaveMasterIsEsgReceiver1,
                                                                   slaveMasterIsEsgReceiver2,
                                                                   slaveMasterIsEsgReceiver3,
@@ -356,7 +356,6 @@ namespace Agilent.MimeVia.ObtCommonControl
         /// <returns></returns>
         public string DoMagic(string args)
         {
-            String mOutpputString = String.Empty;
             // Commands are fields separated by semicolons. The first field selects a query or a
             // setter, and the second field names the operation.
             String[] args_arr = args.Split(';');
@@ -414,7 +413,7 @@ namespace Agilent.MimeVia.ObtCommonControl
                 }
             }
 
-            return mOutpputString;
+            return String.Empty;
         }
 
         /// <summary>
@@ -529,7 +528,7 @@ namespace Agilent.MimeVia.ObtCommonControl
                 new AbstractChassisControl.TrigBusEnum[2]{AbstractChassisControl.TrigBusEnum.TrigBus2To1, AbstractChassisControl.TrigBusEnum.TrigBusIsolateAll}
             };
 
-            _receiverlaveTriggerBus = new AbstractChassisControl.TrigBusEnum[2][] {
+            _receiverSlaveTriggerBus = new AbstractChassisControl.TrigBusEnum[2][] {
                 new AbstractChassisControl.TrigBusEnum[2]{ AbstractChassisControl.TrigBusEnum.TrigBusIsolateAll, AbstractChassisControl.TrigBusEnum.TrigBus1To2},
                 new AbstractChassisControl.TrigBusEnum[2]{AbstractChassisControl.TrigBusEnum.TrigBus2To1, AbstractChassisControl.TrigBusEnum.TrigBusIsolateAll}
             };

@@ -111,7 +111,7 @@ namespace Agilent.Utilities.VisaIO
                     foreach (string resourceName in Rsrc) {
                         string model = "";
                         short slotNumber = 0;
-                        short chasisNumber = 0;
+                        short chassisNumber = 0;
 
                         // The 100 is the open timeout in milliseconds. A resource that fails to
                         // open keeps an empty model, so CheckModel still accepts it.
@@ -146,7 +146,7 @@ namespace Agilent.Utilities.VisaIO
                                         status = visa32.viGetAttribute(findList, visa32.VI_ATTR_SLOT, out slotNumber);
                                         // Failures here are ignored. A slot or chassis that is
                                         // zero or negative is shown as empty.
-                                        status = visa32.viGetAttribute(findList, visa32.VI_ATTR_PXI_CHASSIS, out chasisNumber);
+                                        status = visa32.viGetAttribute(findList, visa32.VI_ATTR_PXI_CHASSIS, out chassisNumber);
                                     }
                                 }
                             }
@@ -167,8 +167,8 @@ namespace Agilent.Utilities.VisaIO
                             else {
                                 module.SlotNo = string.Empty;
                             }
-                            if (chasisNumber > 0) {
-                                module.ChassisNo = chasisNumber.ToString();
+                            if (chassisNumber > 0) {
+                                module.ChassisNo = chassisNumber.ToString();
                             }
                             else {
                                 module.ChassisNo = string.Empty;
