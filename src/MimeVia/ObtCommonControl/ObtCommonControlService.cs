@@ -250,7 +250,7 @@ namespace Agilent.MimeVia.ObtCommonControl
 
             // Source modules use backplane lines 0 to 3 and receivers use lines 4 to 7. For
             // example, ModuleIndex 2 gives line 2 for a source and line 6 for a receiver.
-            int triggerLine = (IsBBG == true) ? ModuleIndex : ModuleIndex + 4;
+            int triggerLine = (IsBBG == true) ? ModuleIndex : ModuleIndex + MIMO_WDIF_LINE_START;
             TrigBusEnum triggerLinesetting = TrigBusEnum.TrigBusIsolateAll;
             if (IsMaster)
             {
@@ -802,7 +802,7 @@ namespace Agilent.MimeVia.ObtCommonControl
             }
             else
             {
-                triggerlines = 4;
+                triggerlines = MIMO_WDIF_LINE_START;
             }
 
             if (IsMaster == true)
